@@ -585,7 +585,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         {
             bool armed = Armed();
             bool lower = armed && Lower();
-            int tone = RttyTune.AfskTones(_shift, lower, _rev).Mark;
+            int tone = RttyTune.AfskTones(_shift, lower, _rev).mark;
             // With the data sideband not yet set, the tone is placed for the upper side, and a
             // 3000 Hz filter is requested to set it. Once armed, width 0 keeps the radio's own
             // filter.

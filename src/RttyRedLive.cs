@@ -31,7 +31,7 @@ internal sealed class RttyRedLive : IDisposable
     public long Merged { get { lock (_gate) return _merged; } }
     private long _lastAt = long.MinValue / 2;
     private int _lastCode = -1;
-    private readonly BaudotDecoder _dec = new(reverse: true);
+    private readonly BaudotDecoder _dec = new(usos: true);
 
     public RttyRedLive(RttyRed net, int busRate, Func<(double, double)> tones)
     {
