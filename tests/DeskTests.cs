@@ -38,4 +38,95 @@ public class DeskTests
         Assert.Equal("", s.GetProperty("text").GetString());
         Assert.Equal(0, s.GetProperty("board").GetProperty("qsos").GetArrayLength());
     }
+
+    [Fact]
+    public async Task CopySettingsAreStoredAndReachTheCopy()
+    {
+        await using var d = await Desk.OpenAsync();
+        await d.Op("shift", "{\"hz\":850}");
+        await d.Op("baud", "{\"bd\":75}");
+        await d.Op("width", "{\"hz\":500}");
+        await d.Op("afc", "{\"on\":false}");
+        await d.Op("sql", "{\"on\":false}");
+        Assert.Equal(["850", "75", "500", "0", "0"], new[] { "shift", "baud", "width", "afc", "sql" }.Select(k => d.St.Store.Get(k, "")));
+        await d.PlayAsync(Rtty("RYRY DE EA8ZZ", 2975, 2125, 75));
+        var s = d.Snap();
+        Assert.Contains("RYRY DE EA8ZZ", s.GetProperty("text").GetString());
+        Assert.Equal(2550, s.GetProperty("tone").GetSingle());
+        Assert.False(s.GetProperty("afc").GetBoolean());
+    }
+
+    [Fact]
+    public async Task AutoRevFlipsTheSenseOnAReversedSignal()
+    {
+        await using var d = await Desk.OpenAsync();
+        await d.Op("autorev", "{\"on\":true}");
+        await d.PlayAsync(Rtty("CQ CQ DE EA8ZZ EA8ZZ EA8ZZ K", 2125, 2295));
+        await Desk.Until(() => d.Snap().GetProperty("rev").GetBoolean());
+        Assert.Equal("1", d.St.Store.Get("rev", ""));
+        Assert.Equal(2125, Math.Round(d.Snap().GetProperty("markTone").GetSingle()));
+    }
+
+    [Fact]
+    public async Task TunesBandsModesAndKeying()
+    {
+        await using var d = await Desk.OpenAsync();
+        var cat = d.St.Radio.Cat;
+        Assert.Equal("RTTY 14085.000", (await d.Op("tune", "{\"hz\":14085000}")).Flash);
+        Assert.Equal(14085000 - 2295, cat.FreqHz);
+        await d.Op("step", "{\"hz\":100}");
+        Assert.Equal(14085000 - 2195, cat.FreqHz);
+        await d.Op("band", "{\"band\":\"40 m\"}");
+        Assert.Equal(7080000 - 2295, cat.FreqHz);
+        Assert.True((await d.Op("band", "{\"band\":\"60m\"}")).Failed);
+        Assert.Equal("RTTY 7085.000", (await d.Op("qsy-band", "{\"carrier\":7085000}")).Flash);
+        await d.Op("mode", "{\"mode\":\"RTTY-R\"}");
+        Assert.True(d.Snap().GetProperty("rev").GetBoolean());
+        await d.Op("sense", "{\"reverse\":false}");
+        Assert.False(d.Snap().GetProperty("rev").GetBoolean());
+        Assert.Equal("mode CW: not on this desk", (await d.Op("mode", "{\"mode\":\"CW\"}")).Error);
+        Assert.True((await d.Op("keying", "{\"id\":\"rtty\"}")).Failed);
+        Assert.Equal("RTTY 300 Hz", (await d.Op("keying", "{\"id\":\"fsk\"}")).Flash);
+        Assert.Equal("RTTY", cat.Mode);
+        await d.Op("tune", "{\"hz\":14085000,\"mode\":\"RTTY-R\"}");
+        Assert.Equal((14085000, "RTTYR"), (cat.FreqHz, cat.Mode));
+        Assert.Equal("fsk", d.Snap().GetProperty("keying").GetString());
+        Assert.Equal("RTTY AFSK", (await d.Op("keying", "{\"id\":\"afsk\"}")).Flash);
+        Assert.Equal("PKTUSB", cat.Mode);
+        Assert.Equal("RTTY AFSK", (await d.Op("arm")).Flash);
+    }
+
+    [Fact]
+    public async Task NetMovesTheDialToTheCarrier()
+    {
+        await using var d = await Desk.OpenAsync();
+        var cat = d.St.Radio.Cat;
+        long dial = cat.FreqHz;
+        Assert.Equal("NET +15 Hz", (await d.Op("net", "{\"af\":2310}")).Flash);
+        Assert.Equal(dial + 15, cat.FreqHz);
+        Assert.Equal("net: af?", (await d.Op("net", "{\"af\":100}")).Error);
+        cat.Mode = "LSB";
+        await d.Op("net", "{\"af\":2115}");          // LSB: mark 2125, the click 10 Hz under it
+        Assert.Equal(dial + 25, cat.FreqHz);
+        cat.Mode = "USB";
+        await d.Op("assist", "{\"on\":false}");
+        d.Snap();                                        // the panel sees the new dial
+        await d.PlayAsync(Rtty("RYRYRYRYRY RYRYRYRYRY", 2325, 2155));
+        Assert.InRange(d.Snap().GetProperty("afcHz").GetInt32(), 27, 33);
+        await d.Op("net");
+        Assert.InRange(cat.FreqHz - dial, 25 + 27, 25 + 33);
+        await d.Op("keying", "{\"id\":\"fsk\"}");
+        Assert.True((await d.Op("net", "{\"af\":2310}")).Failed);
+    }
+
+    [Fact]
+    public async Task AssistNetsByItselfWhenTheAfcOffsetHolds()
+    {
+        await using var d = await Desk.OpenAsync();
+        long dial = d.St.Radio.Cat.FreqHz;
+        await d.PlayAsync(Rtty("RYRYRY", 2325, 2155));    // long enough for one NET, not for two
+        await Desk.Until(() => d.St.Radio.Cat.FreqHz != dial);
+        Assert.InRange(d.St.Radio.Cat.FreqHz - dial, 27, 33);
+        Assert.StartsWith("NET +", d.Snap().GetProperty("assist").GetProperty("note").GetString());
+    }
 }
