@@ -30,9 +30,10 @@ sealed class Desk : IAsyncDisposable
     public JsonElement Snap() => JsonSerializer.SerializeToElement(Module.Snapshot());
 
     /// <summary>12 kHz audio brought up to 48 kHz and played into the radio's audio in 0.1 s blocks.</summary>
-    public async Task PlayAsync(short[] pcm12)
+    public Task PlayAsync(short[] pcm12) => Play48Async(Up(pcm12));
+
+    public async Task Play48Async(short[] x)
     {
-        var x = Up(pcm12);
         for (int i = 0; i < x.Length; i += 4800)
             St.Radio.Audio.Receive(x.AsSpan(i, Math.Min(4800, x.Length - i)));
         await Until(() => Module.Idle);

@@ -129,4 +129,54 @@ public class DeskTests
         Assert.InRange(d.St.Radio.Cat.FreqHz - dial, 27, 33);
         Assert.StartsWith("NET +", d.Snap().GetProperty("assist").GetProperty("note").GetString());
     }
+
+    [Fact]
+    public async Task BoardKeepsAQsoPerCarrierAndPartner()
+    {
+        await using var d = await Desk.OpenAsync();
+        d.Module.BoardRx("CQ DE EA8ZZ");
+        d.Module.BoardTx("EA8ZZ DE N0CALL");
+        d.Module.BoardRx(" R R 599");
+        await d.Op("dx", "{\"call\":\"EA8ZZ\"}");
+        var qso = d.Snap().GetProperty("board").GetProperty("qsos")[0];
+        Assert.Equal("EA8ZZ", qso.GetProperty("call").GetString());
+        Assert.Equal([(false, "CQ DE EA8ZZ"), (true, "EA8ZZ DE N0CALL"), (false, "R R 599")],
+            qso.GetProperty("lines").EnumerateArray().Select(l => (l.GetProperty("tx").GetBoolean(), l.GetProperty("text").GetString())));
+        await d.Op("dx", "{\"call\":\"K1ABC\"}");                  // another partner on the carrier
+        d.Module.BoardRx("K1ABC DE DL1XYZ");
+        await d.Op("tune", "{\"hz\":14090000}");                   // another carrier
+        d.Module.BoardRx("CQ DE OH2BH");
+        var qsos = d.Snap().GetProperty("board").GetProperty("qsos");
+        Assert.Equal([("EA8ZZ", 14080.0), ("K1ABC", 14080.0), ("K1ABC", 14090.0)],
+            qsos.EnumerateArray().Select(q => (q.GetProperty("call").GetString(), q.GetProperty("khz").GetDouble())));
+        for (int i = 1; i <= RttyModule.BoardMax; i++)
+        {
+            await d.Op("tune", $"{{\"hz\":{14090000 + i * 200}}}");
+            d.Module.BoardRx("RY");
+        }
+        qsos = d.Snap().GetProperty("board").GetProperty("qsos");
+        Assert.Equal(RttyModule.BoardMax, qsos.GetArrayLength());
+        Assert.Equal(14090.2, qsos[0].GetProperty("khz").GetDouble());
+    }
+
+    [Fact]
+    public async Task RecordsWavTranscriptAndSidecar()
+    {
+        var d = await Desk.OpenAsync();
+        await d.Op("rec", "{\"on\":true}");
+        var played = Rtty("CQ DE EA8ZZ K");
+        await d.PlayAsync(played);
+        await d.Op("rec", "{\"on\":false}");
+        string wav = Assert.Single(Directory.GetFiles(d.Module.RecFolder, "*.wav"));
+        Assert.Equal(played.Length * 4, RttyModule.ReadPcm16(wav, out int rate).Length);
+        Assert.Equal(48000, rate);
+        string name = Path.ChangeExtension(wav, null);
+        Assert.Contains("CQ DE EA8ZZ K", File.ReadAllText(name + ".copia.txt"));
+        Assert.Equal("CQ DE EA8ZZ K", JsonDocument.Parse(File.ReadAllText(name + ".json")).RootElement.GetProperty("copia").GetString());
+        await Task.Delay(1100);                                      // the next recording gets its own name
+        await d.Op("rec", "{\"on\":true}");
+        await d.PlayAsync(played);
+        await d.DisposeAsync();                                       // closing the desk saves it
+        Assert.Equal(2, Directory.GetFiles(d.Module.RecFolder, "*.wav").Length);
+    }
 }

@@ -1,0 +1,54 @@
+namespace Hcc.Module.Rtty.Tests;
+
+/// <summary>RED on the stand-in model, whose token is the loudest bin: with the desk on 2295/2125 Hz
+/// and red.json's 1400/1230 Hz, a received tone at 2105 Hz lands in bin 121 (code 1, E) and one at
+/// 2255 Hz in bin 136 (code 16, T). Silence between them is the blank.</summary>
+public class RedTests
+{
+    static short[] Tones(params double[] hz)
+    {
+        var x = new List<short>();
+        double phase = 0;
+        foreach (double f in hz)
+        {
+            for (int i = 0; i < 48000 * 4 / 10; i++)
+            {
+                phase += 2 * Math.PI * f / 48000;
+                x.Add((short)(8000 * Math.Sin(phase)));
+            }
+            x.AddRange(new short[48000 / 5]);
+        }
+        return x.ToArray();
+    }
+
+    [Fact]
+    public async Task DecodesLiveAndReadsTheRecording()
+    {
+        await using var d = await Desk.OpenAsync();
+        await d.Op("afc", "{\"on\":false}");
+        await d.Op("red", "{\"on\":true}");
+        await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("loaded").GetBoolean());
+        await d.Op("rec", "{\"on\":true}");
+        await d.Play48Async(Tones(2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255));
+        await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("text").GetString().Contains("ETETETETE"));
+        await d.Op("rec", "{\"on\":false}");
+        string red = Path.Combine(d.Module.RecFolder, d.Snap().GetProperty("rec").GetProperty("file").GetString()!.Replace(".wav", ".red.txt"));
+        await Desk.Until(() => File.Exists(red));
+        Assert.Contains("ETETETETE", File.ReadAllText(red));
+    }
+
+    [Fact]
+    public async Task WithoutTheModelTheSnapshotSaysItIsMissing()
+    {
+        string folder = Path.Combine(AppContext.BaseDirectory, "red"), off = folder + ".off";
+        Directory.Move(folder, off);
+        try
+        {
+            await using var d = await Desk.OpenAsync();
+            await d.Op("red", "{\"on\":true}");
+            await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("error").GetString() != "");
+            Assert.StartsWith("no red/model.onnx in", d.Snap().GetProperty("red").GetProperty("error").GetString());
+        }
+        finally { Directory.Move(off, folder); }
+    }
+}
