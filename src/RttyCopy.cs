@@ -37,7 +37,7 @@ public sealed class RttyCopy
     double _markLevel, _spaceLevel, _noise;
     Reader _straight, _swapped;
     double _afcHz;
-    bool _locked, _carrier, _flip, _afcOn;
+    bool _locked, _carrier, _flip, _flipped, _afcOn;
     long _charTick = long.MinValue / 2;
 
     public bool Squelch { get; set; }
@@ -75,7 +75,7 @@ public sealed class RttyCopy
             _straight = new Reader(Rate / baud);
             _swapped = new Reader(Rate / baud);
             _dec.Reset();
-            _flip = false;
+            _flip = _flipped = false;
             _carrier = false;
             DropAfc();
         }
@@ -176,12 +176,11 @@ public sealed class RttyCopy
             }
         }
         // AUTO REV: the swapped reading frames nearly every character while the straight one
-        // fails on many.
-        if (_swapped.Step(-d, out bool swapped) >= 0 && swapped && AutoReverse && _carrier
+        // fails on many. It flips once; the flipped tones come back through Configure.
+        if (_swapped.Step(-d, out bool swapped) >= 0 && swapped && AutoReverse && _carrier && !_flipped
             && _swapped.Count == Reader.History && _swapped.Ok >= Reader.History - 2 && _straight.Ok <= _swapped.Ok - 5)
         {
-            _flip = true;
-            _straight.Forget(); _swapped.Forget();
+            _flip = _flipped = true;
         }
         return got;
     }
@@ -202,8 +201,6 @@ public sealed class RttyCopy
         int _bit, _code;
         public int Ok { get; private set; }
         public int Count => _framed.Count;
-
-        public void Forget() { _framed.Clear(); Ok = 0; }
 
         /// <summary>The code of a completed character, else -1; framed when its stop bit held.</summary>
         public int Step(double d, out bool framed)

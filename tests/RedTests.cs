@@ -1,3 +1,5 @@
+using Hcc.Module.Rtty;
+
 namespace Hcc.Module.Rtty.Tests;
 
 /// <summary>RED on the stand-in model, whose token is the loudest bin: with the desk on 2295/2125 Hz
@@ -50,5 +52,19 @@ public class RedTests
             Assert.StartsWith("no red/model.onnx in", d.Snap().GetProperty("red").GetProperty("error").GetString());
         }
         finally { Directory.Move(off, folder); }
+    }
+
+    [Fact]
+    public void RedRulesFramesPercentilesGreedyAndText()
+    {
+        using var red = RttyRed.TryLoad(Path.Combine(AppContext.BaseDirectory, "red"), out string error);
+        Assert.Equal("", error);
+        Assert.Equal([12, 1], new[] { 1000, 10 }.Select(red.FramesFor));
+        Assert.Equal(3, RttyRed.Percentile([5, 1, 4, 2, 3], 0.5));
+        Assert.Equal(9, RttyRed.Percentile([10, 0], 0.9), 5);
+        Assert.Equal([(1, 5), (4, 5), (5, 7)], red.Greedy([0, 5, 5, 0, 5, 7, 7]));
+        Assert.Equal("5 T\n", RttyRed.Text([Baudot.Figs, 16, Baudot.Space, 16, Baudot.Cr, Baudot.Lf]));
+        Assert.True(RttyRed.Reads(45.45, 170) && !RttyRed.Reads(75, 170) && !RttyRed.Reads(45.45, 850));
+        Assert.Throws<ArgumentException>(() => new RttyRed.DeskTones(44100, red.Rate, red.MarkHz, red.SpaceHz));
     }
 }
