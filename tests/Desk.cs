@@ -2,6 +2,9 @@ using System.Text.Json;
 using HamCommandCenter.Modules;
 using Hcc.Module.Rtty;
 
+// The desk keys, sends and nets against the wall clock: one test at a time keeps that clock honest.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Hcc.Module.Rtty.Tests;
 
 /// <summary>The module on the stand-in host, started and activated as the host does it.</summary>
@@ -12,6 +15,7 @@ sealed class Desk : IAsyncDisposable
 
     public static async Task<Desk> OpenAsync(Action<HostServices> setup = null)
     {
+        ThreadPool.SetMinThreads(16, 16);   // the test host's own threads must not hold up the send loop
         var d = new Desk();
         d.St.Info.MyCall = "N0CALL";
         d.St.Info.MyGrid = "JN11";
@@ -21,6 +25,7 @@ sealed class Desk : IAsyncDisposable
         await d.Module.StartAsync(d.St, default);
         await d.Module.ActivateAsync(ActivationReason.Rearm, default);
         await Until(() => d.St.LastFlash.Length > 0);   // the desk has armed the radio
+        d.Snap();
         return d;
     }
 

@@ -121,10 +121,11 @@ public class RulesTests
     public async Task WorkerDropsTheOldestPastItsCapAndSurvivesAFault()
     {
         var gate = new ManualResetEventSlim();
+        var taken = new ManualResetEventSlim();
         var seen = new List<int>();
-        using var worker = new RttyWorker(b => { gate.Wait(); lock (seen) seen.Add(b.Length); if (b.Length == 4000) throw new Exception(); }, 0);
+        using var worker = new RttyWorker(b => { taken.Set(); gate.Wait(); lock (seen) seen.Add(b.Length); if (b.Length == 4000) throw new Exception(); }, 0);
         worker.Enqueue(new short[100]);
-        await Desk.Until(() => !worker.Idle);
+        Assert.True(taken.Wait(5000));
         foreach (int n in new[] { 1, 2000, 3000, 4000 }) worker.Enqueue(new short[n]);   // the cap is 4800
         gate.Set();
         await Desk.Until(() => worker.Idle);

@@ -98,6 +98,7 @@ public sealed record AfLine(byte[] Level, int HighHz);
 public sealed class AfFeed(RadioAudio audio)
 {
     const int N = 4800, Bins = 400;          // 10 Hz a bin at 48 kHz, up to 4000 Hz
+    static readonly double[] Cos = Enumerable.Range(0, N).Select(m => Math.Cos(2 * Math.PI * m / N)).ToArray();
     int _requests;
     long _at = -1;
     AfLine? _line;
@@ -121,14 +122,15 @@ public sealed class AfFeed(RadioAudio audio)
             {
                 if (at == _at && _line != null) return _line;
                 var level = new byte[Bins];
+                var w = new double[N];
+                for (int n = 0; n < N; n++) w[n] = x[n] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * n / N));
                 for (int k = 0; k < Bins; k++)
                 {
                     double re = 0, im = 0;
                     for (int n = 0; n < N; n++)
                     {
-                        double w = x[n] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * n / N));
-                        double a = 2 * Math.PI * k * n / N;
-                        re += w * Math.Cos(a); im -= w * Math.Sin(a);
+                        int m = k * n % N;
+                        re += w[n] * Cos[m]; im -= w[n] * Cos[(m + 3 * N / 4) % N];
                     }
                     double amp = Math.Sqrt(re * re + im * im) / (N / 4.0) / 32768.0;
                     double db = 20 * Math.Log10(amp + 1e-9);
