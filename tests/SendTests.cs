@@ -39,6 +39,7 @@ public class SendTests
         await d.Op("send", J("RYRYRYRYRYRYRYRYRYRY"));
         for (int i = 0; i < RttyModule.MaxQueued; i++) Assert.False((await d.Op("send", J("RY"))).Failed);
         Assert.Equal("RTTY: too many messages waiting", (await d.Op("send", J("RY"))).Error);
+        Assert.Equal("RTTY: transmitting", (await d.Op("keying", "{\"id\":\"fsk\"}")).Error);
         await d.Op("abort");
         await Desk.Until(() => !d.Module.Sending);
         Assert.Equal(0, d.Snap().GetProperty("tx").GetProperty("queued").GetInt32());
