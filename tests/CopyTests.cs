@@ -7,7 +7,7 @@ public class CopyTests
 {
     const string Msg = "CQ CQ DE N0CALL 599 73 RYRYRY";
 
-    static RttyCopy Copy(short[] pcm12, int mark = 2295, int shift = 170, double baud = 45.45,
+    internal static RttyCopy Copy(short[] pcm12, int mark = 2295, int shift = 170, double baud = 45.45,
         bool afc = false, bool autoRev = false)
     {
         var copy = new RttyCopy { Squelch = true, Afc = afc, AutoReverse = autoRev };

@@ -25,11 +25,7 @@ public class SendTests
         Assert.Equal(["CQ DE N0CALL", "QRZ?"], lines.EnumerateArray().Select(l => l.GetProperty("text").GetString()));
         var sent = d.St.Radio.Audio.Transmitted;
         Assert.InRange(sent.Max(s => (int)s), 11900, 12000);
-        var copy = new RttyCopy { Squelch = true };
-        copy.Configure(2295, 170, true, 45.45);
-        var x = Desk.Up(sent);
-        for (int i = 0; i < x.Length; i += 4800) copy.Push(x[i..Math.Min(x.Length, i + 4800)]);
-        Assert.Equal("\nCQ DE N0CALL \nQRZ? ", copy.Text);
+        Assert.Equal("\nCQ DE N0CALL \nQRZ? ", CopyTests.Copy(sent).Text);
     }
 
     [Fact]

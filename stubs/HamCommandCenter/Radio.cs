@@ -32,7 +32,6 @@ public sealed class RadioCat(BandPlan bands)
     internal PttLine Ptt = null!;
     public long FreqHz { get; set; }
     public string Mode { get; set; } = "USB";
-    public int WidthHz { get; private set; }
     public bool Connected { get; set; } = true;
 
     public async Task HaltIfRadiatingAsync()
@@ -40,13 +39,13 @@ public sealed class RadioCat(BandPlan bands)
         if (Ptt.Keyed is { } id) await Ptt.ReleaseAsync(id).ConfigureAwait(false);
     }
 
-    /// <summary>Dial for AFSK: a data sideband is set unless one already is.</summary>
+    /// <summary>Dial for AFSK: a data sideband is set unless one already is. No filter is modelled,
+    /// so the width is not kept.</summary>
     public Task<string> TuneDataAsync(long hz, int width)
     {
         if (!Connected) return Task.FromResult("CAT: the radio is not connected");
         FreqHz = hz;
         if (Mode.ToUpperInvariant() is not ("USB" or "LSB" or "PKTUSB" or "PKTLSB")) Mode = "PKTUSB";
-        if (width > 0) WidthHz = width;
         return Task.FromResult("");
     }
 
@@ -55,7 +54,6 @@ public sealed class RadioCat(BandPlan bands)
         if (!Connected) return Task.FromResult("CAT: the radio is not connected");
         FreqHz = hz;
         Mode = mode;
-        if (width > 0) WidthHz = width;
         return Task.FromResult("");
     }
 
@@ -123,7 +121,7 @@ public sealed class AfFeed(RadioAudio audio)
                 if (at == _at && _line != null) return _line;
                 var level = new byte[Bins];
                 var w = new double[N];
-                for (int n = 0; n < N; n++) w[n] = x[n] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * n / N));
+                for (int n = 0; n < N; n++) w[n] = x[n] * (0.5 - 0.5 * Cos[n]);
                 for (int k = 0; k < Bins; k++)
                 {
                     double re = 0, im = 0;
@@ -152,7 +150,6 @@ public sealed class AfFeed(RadioAudio audio)
 public sealed class TxDrive
 {
     int _level = 50;
-    readonly HashSet<string> _users = new();
     public event Action<int>? LevelChanged;
     public bool Auto { get; set; }
     public int Level
@@ -160,7 +157,8 @@ public sealed class TxDrive
         get => _level;
         set { _level = Math.Clamp(value, 0, 100); LevelChanged?.Invoke(_level); }
     }
-    public void Use(string id, bool on) { lock (_users) { if (on) _users.Add(id); else _users.Remove(id); } }
+    /// <summary>Which desk drives the level; one desk runs here, so there is nothing to switch.</summary>
+    public void Use(string id, bool on) { }
 }
 
 /// <summary>The sound card: received 48 kHz audio goes to every attached sink; transmit audio at

@@ -16,12 +16,11 @@ public sealed class HostServices
     /// <summary>The host's translations: none here, so the fallback.</summary>
     public string T(string key, string fallback) => fallback;
 
-    public int Changes;
-    public string LastFlash = "", LastStatus = "";
-    /// <summary>The module's panel has something new to show.</summary>
-    public void Changed() => Interlocked.Increment(ref Changes);
+    public string LastFlash = "";
+    /// <summary>The module's panel has something new to show; there is no panel here.</summary>
+    public void Changed() { }
     public void Flash(string text) { LastFlash = text; Log.Info("flash: " + text); }
-    public void Status(string text) { LastStatus = text; Log.Info("status: " + text); }
+    public void Status(string text) => Log.Info("status: " + text);
 }
 
 /// <summary>The module's own settings.</summary>
@@ -48,8 +47,8 @@ public sealed class HostLog
 
 public sealed class HostMap
 {
-    public string Focused { get; private set; } = "";
-    public void Focus(string call, string? grid) => Focused = call;
+    /// <summary>Centres the host's map on a station; there is no map here.</summary>
+    public void Focus(string call, string? grid) { }
 }
 
 public sealed class QsoDraft
