@@ -65,8 +65,8 @@ internal sealed class RttyRedLive : IDisposable
             // are flagged for clearing because their keys belong to the old grid.
             if (_restart) { _base += _x.Count; _x.Clear(); _slot = _base; _lastCode = -1; _rawStale = true; _restart = false; }
             _conv.Push(pcm, namD, nbsD, _x);
+            if (_run) _pulse.Set();
         }
-        _pulse.Set();
     }
 
     /// <summary>Сбросить накопленное прошлое (сменили полосу): декод продолжится с нового звука.</summary>
@@ -153,8 +153,8 @@ internal sealed class RttyRedLive : IDisposable
             _passMs += stepMs;
             if (slot > 1) _merged++;
             // The slot advances even if the window was too short to decode, so a short window can
-            // never stall the loop.
-            _slot = snap + (long)slot * _hop;
+            // never stall the loop; a restart in Push meanwhile has already rebased it.
+            if (_slot == snap) _slot = snap + (long)slot * _hop;
             // Кадры до _slot - ctx больше не впишутся ни в одно окно;
             // хвост памяти держим равным ctx.
             {
@@ -209,6 +209,6 @@ internal sealed class RttyRedLive : IDisposable
         // Clearing _run and pulsing wakes Loop right away rather than after its 200 ms wait.
         _run = false;
         _pulse.Set();
-        _thread.Join(3000);
+        if (_thread.Join(3000)) lock (_gate) _pulse.Dispose();
     }
 }

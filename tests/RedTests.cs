@@ -40,6 +40,22 @@ public class RedTests
     }
 
     [Fact]
+    public async Task CopiesAgainAfterTheBaudChangesWhileItIsBehind()
+    {
+        await using var d = await Desk.OpenAsync();
+        await d.Op("afc", "{\"on\":false}");
+        await d.Op("red", "{\"on\":true}");
+        await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("loaded").GetBoolean());
+        await d.Play48Async(new short[48000 * 60]);   // a minute of audio at once: RED is still decoding it
+        await d.Op("baud", "{\"bd\":75}");
+        await d.Play48Async(new short[4800]);
+        await d.Op("baud", "{\"bd\":45.45}");
+        await d.Play48Async(Tones(2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255));
+        await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("text").GetString().Contains("ETETETETE"));
+        Assert.Equal("", d.Snap().GetProperty("red").GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task WithoutTheModelTheSnapshotSaysItIsMissing()
     {
         string folder = Path.Combine(AppContext.BaseDirectory, "red"), off = folder + ".off";
