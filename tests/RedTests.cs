@@ -23,16 +23,29 @@ public class RedTests
         return x.ToArray();
     }
 
-    [Fact]
-    public async Task DecodesLiveAndReadsTheRecording()
+    /// <summary>The desk with the AFC off and RED on and loaded.</summary>
+    static async Task<Desk> OpenWithRedAsync()
     {
-        await using var d = await Desk.OpenAsync();
+        var d = await Desk.OpenAsync();
         await d.Op("afc", "{\"on\":false}");
         await d.Op("red", "{\"on\":true}");
         await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("loaded").GetBoolean());
-        await d.Op("rec", "{\"on\":true}");
+        return d;
+    }
+
+    /// <summary>Plays E and T in turn until RED's text holds ETETETETE.</summary>
+    static async Task CopiesEtAsync(Desk d)
+    {
         await d.Play48Async(Tones(2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255));
         await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("text").GetString().Contains("ETETETETE"));
+    }
+
+    [Fact]
+    public async Task DecodesLiveAndReadsTheRecording()
+    {
+        await using var d = await OpenWithRedAsync();
+        await d.Op("rec", "{\"on\":true}");
+        await CopiesEtAsync(d);
         await d.Op("rec", "{\"on\":false}");
         string red = Path.Combine(d.Module.RecFolder, d.Snap().GetProperty("rec").GetProperty("file").GetString()!.Replace(".wav", ".red.txt"));
         await Desk.Until(() => File.Exists(red));
@@ -42,16 +55,12 @@ public class RedTests
     [Fact]
     public async Task CopiesAgainAfterTheBaudChangesWhileItIsBehind()
     {
-        await using var d = await Desk.OpenAsync();
-        await d.Op("afc", "{\"on\":false}");
-        await d.Op("red", "{\"on\":true}");
-        await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("loaded").GetBoolean());
+        await using var d = await OpenWithRedAsync();
         await d.Play48Async(new short[48000 * 60]);   // a minute of audio at once: RED is still decoding it
         await d.Op("baud", "{\"bd\":75}");
         await d.Play48Async(new short[4800]);
         await d.Op("baud", "{\"bd\":45.45}");
-        await d.Play48Async(Tones(2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255, 2105, 2255));
-        await Desk.Until(() => d.Snap().GetProperty("red").GetProperty("text").GetString().Contains("ETETETETE"));
+        await CopiesEtAsync(d);
         Assert.Equal("", d.Snap().GetProperty("red").GetProperty("error").GetString());
     }
 
