@@ -48,9 +48,9 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
     private long _pushAt;
     private RttyWorker _worker;
     private readonly object _gate = new();
-    private double _baud = 45.45;
-    private int _shift = 170;
-    private int _width = 300;
+    private double _baud = RttyTune.DefaultBaud;
+    private int _shift = RttyTune.DefaultShiftHz;
+    private int _width = RttyTune.WidthHz;
     private bool _afc = true;
     private bool _sql = true;
     private bool _afsk = true;
@@ -371,8 +371,8 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
     protected override Task OnStartAsync(CancellationToken ct)
     {
         var store = St.Store;
-        _shift = RttyTune.NormShift(Int(store.Get("shift", ""), 170));
-        _width = RttyTune.NormWidth(Int(store.Get("width", ""), 300));
+        _shift = RttyTune.NormShift(Int(store.Get("shift", ""), RttyTune.DefaultShiftHz));
+        _width = RttyTune.NormWidth(Int(store.Get("width", ""), RttyTune.WidthHz));
         _afc = store.Get("afc", "1") != "0";
         _assist = store.Get("assist", "1") != "0";
         _sql = store.Get("sql", "1") != "0";
@@ -445,14 +445,14 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
     {
         if (_afsk) return RttyTune.AfskTones(_shift, Lower(), _rev);
         bool rev = RttyTune.IsReverse(St.Radio.Cat.Mode);     // the space is the lower of the pair
-        return (2125, rev ? 2125 - _shift : 2125 + _shift);
+        return (RttyTune.RttyAfMarkHz, rev ? RttyTune.RttyAfMarkHz - _shift : RttyTune.RttyAfMarkHz + _shift);
     }
 
     private void StartCopy()
     {
         var store = St.Store;
         double baud;
-        _baud = RttyTune.NormBaud(double.TryParse(store.Get("baud", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out baud) ? baud : 45.45);
+        _baud = RttyTune.NormBaud(double.TryParse(store.Get("baud", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out baud) ? baud : RttyTune.DefaultBaud);
         var (mark, space) = Tones();
         bool lsb = space < mark;
         // Configure runs on each call, so a retune or a change of shift or baud takes effect
@@ -564,7 +564,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         if (hz < 1000) return ModuleReply.Ok;
         if (_afsk)
         {
-            var af = await rig.TuneDataAsync(hz, 3000).ConfigureAwait(false);
+            var af = await rig.TuneDataAsync(hz, RttyTune.AfskWidthHz).ConfigureAwait(false);
             if (!string.IsNullOrEmpty(af)) return ModuleReply.Fail(af);
             rig.ShowDial(hz, null); St.Changed();
             return ModuleReply.Done("RTTY AFSK");
@@ -593,7 +593,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
             if (dial < 1000) return ModuleReply.Ok;
             await rig.HaltIfRadiatingAsync().ConfigureAwait(false);
             if (!_active) return ModuleReply.Ok;
-            var af = await rig.TuneDataAsync(dial, armed ? 0 : 3000).ConfigureAwait(false);
+            var af = await rig.TuneDataAsync(dial, armed ? 0 : RttyTune.AfskWidthHz).ConfigureAwait(false);
             if (!string.IsNullOrEmpty(af)) return ModuleReply.Fail(af);
             rig.ShowDial(dial, null);
             St.Changed();
@@ -622,7 +622,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         _copy?.ResetAfc();
         await rig.HaltIfRadiatingAsync().ConfigureAwait(false);
         if (!_active) return ModuleReply.Ok;
-        var af = await rig.TuneDataAsync(dial, Armed() ? 0 : 3000).ConfigureAwait(false);
+        var af = await rig.TuneDataAsync(dial, Armed() ? 0 : RttyTune.AfskWidthHz).ConfigureAwait(false);
         if (!string.IsNullOrEmpty(af)) return ModuleReply.Fail(af);
         rig.ShowDial(dial, null); St.Changed();
         return ModuleReply.Done("RTTY " + Khz(MarkRf()));
@@ -805,7 +805,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
             textHex = "",
             board = BoardBlock(),
             copying = _copy?.Copying == true,
-            baud = _baud == 45.45 ? "RTTY" : "RTTY " + _baud.ToString("0", CultureInfo.InvariantCulture) + " Bd",
+            baud = _baud == RttyTune.DefaultBaud ? "RTTY" : "RTTY " + _baud.ToString("0", CultureInfo.InvariantCulture) + " Bd",
             tone = _copy is { } c0 ? c0.AfCenter : 0f,
             markTone = _copy is { } c1 ? c1.MarkHz : markHz,
             shift = _shift,
@@ -936,7 +936,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         bool rstFirst = parts.Length != 0 && parts[0].All(char.IsDigit) && parts[0].Length is 2 or 3;
         string rstRcvd = rstFirst ? parts[0] : "599";
         string rx = string.Join(' ', rstFirst ? parts.Skip(1) : parts);
-        string comment = "HCC RTTY " + (_baud == 45.45 ? "45.45" : _baud.ToString("0", CultureInfo.InvariantCulture))
+        string comment = "HCC RTTY " + (_baud == RttyTune.DefaultBaud ? "45.45" : _baud.ToString("0", CultureInfo.InvariantCulture))
                          + " Bd " + _shift.ToString(CultureInfo.InvariantCulture) + " Hz";
         bool serial = UsesSerial();
         string tx = string.Join(' ', new[] { serial ? _nr.ToString("000", CultureInfo.InvariantCulture) : "", _exch }
@@ -1069,7 +1069,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
             on = v.ValueKind == JsonValueKind.True;
         if (!on) { StopRec(save: true); return ModuleReply.Ok; }
         if (_rec != null || !_active) return ModuleReply.Ok;
-        int seconds = (int)Math.Round(Dbl(msg, "seconds") ?? 300);
+        int seconds = (int)Math.Round(Dbl(msg, "seconds") ?? RttyRecorder.DefaultSeconds);
         var (mark, space) = Tones();
         _recFile = "";
         _rec = new RttyRecorder(48000, seconds)
@@ -1590,7 +1590,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
                     // audio time queued; once that runs TxLeadMs (500 ms) ahead of the wall clock
                     // since start, wait 10 ms instead of writing. For example 6000 samples written
                     // 0 ms after start is 500 ms ahead, so it waits.
-                    if (written * 1000 / 12000 - (now - start) >= TxLeadMs)
+                    if (written * 1000 / RttyTx.SampleRate - (now - start) >= TxLeadMs)
                         await Task.Delay(10, cts.Token).ConfigureAwait(false);
                     else
                     {

@@ -64,7 +64,7 @@ internal sealed class RttyRed : IDisposable {
 
     // the model reads 45.45 baud with about 170 Hz of shift
     public static bool Reads(double baud, double shiftHz) =>
-        Math.Abs(baud - 45.45) < 0.3 && Math.Abs(shiftHz - 170.0) < 20.0;
+        Math.Abs(baud - RttyTune.DefaultBaud) < 0.3 && Math.Abs(shiftHz - RttyTune.DefaultShiftHz) < 20.0;
 
     // ---- features ----------------------------------------------------------
 

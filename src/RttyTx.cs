@@ -4,7 +4,7 @@ namespace Hcc.Module.Rtty;
 public sealed record RttyKeying(
     double MarkHz,
     double SpaceHz,
-    double Baud = 45.45,
+    double Baud = RttyTune.DefaultBaud,
     double StopBits = 1.5,
     int Amp = 16000,
     int LeadMs = 150,
@@ -49,11 +49,10 @@ public static class RttyTx
     /// <summary>Вступление LTRS LTRS CR LF, Baudot-тело, завершающий пробел.</summary>
     public static List<int> Codes(string? text)
     {
-        // The 31, 31, 8, 2 preamble matches the "LTRS LTRS CR LF" of the summary; Progress counts
-        // exactly 4 codes for it.
-        var codes = new List<int> { 31, 31, 8, 2 };
+        // Progress counts exactly 4 codes for the preamble.
+        var codes = new List<int> { Baudot.Ltrs, Baudot.Ltrs, Baudot.Cr, Baudot.Lf };
         codes.AddRange(Body(Clean(text)));
-        codes.Add(4);
+        codes.Add(Baudot.Space);
         return codes;
     }
 
