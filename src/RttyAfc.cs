@@ -117,9 +117,8 @@ public sealed class RttyAfc
 
     static double Floor(double[] sum, double lowHz, double shift)
     {
-        double hi = shift;
         // The noise windows are the midpoint between the tones and 55 Hz outside each tone.
-        return (Band(sum, lowHz + hi / 2, 15) + Band(sum, lowHz - 55, 12) + Band(sum, lowHz + hi + 55, 12)) / 3;
+        return (Band(sum, lowHz + shift / 2, 15) + Band(sum, lowHz - 55, 12) + Band(sum, lowHz + shift + 55, 12)) / 3;
     }
 
     /// <summary>Conditioned ratio of the pair at <paramref name="lowHz"/>: how far

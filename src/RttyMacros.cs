@@ -173,23 +173,23 @@ public static partial class RttyMacros
     /// Field names are 1 to 10 ASCII letters; "{MY_CALL}" or a longer name is left as literal text
     /// and never expanded.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"\{([A-Za-z]{1,10})\}")]
-    private static partial System.Text.RegularExpressions.Regex Token();
+    [GeneratedRegex(@"\{([A-Za-z]{1,10})\}")]
+    private static partial Regex Token();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"\s+")]
-    private static partial System.Text.RegularExpressions.Regex Spaces();
+    [GeneratedRegex(@"\s+")]
+    private static partial Regex Spaces();
 
     /// <summary>
     /// Matches a dash with a digit or a closing brace before it and a digit or an opening brace
     /// after it, so "5-9", "{RST}-{EXCH}" and "1-{EXCH}" warn, while a plain "UP-DOWN" does not.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"[0-9}]-[0-9{]")]
-    private static partial System.Text.RegularExpressions.Regex Dash();
+    [GeneratedRegex(@"[0-9}]-[0-9{]")]
+    private static partial Regex Dash();
 
     /// <summary>
     /// Allows at most two slashes, each between alphanumeric parts, so "EA8/DL1ABC/P" passes but a
     /// leading, trailing or doubled slash fails.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Z0-9]+(/[A-Z0-9]+){0,2}$")]
-    private static partial System.Text.RegularExpressions.Regex Call();
+    [GeneratedRegex(@"^[A-Z0-9]+(/[A-Z0-9]+){0,2}$")]
+    private static partial Regex Call();
 }

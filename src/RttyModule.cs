@@ -451,8 +451,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
     private void StartCopy()
     {
         var store = St.Store;
-        double baud;
-        _baud = RttyTune.NormBaud(double.TryParse(store.Get("baud", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out baud) ? baud : RttyTune.DefaultBaud);
+        _baud = RttyTune.NormBaud(double.TryParse(store.Get("baud", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out var baud) ? baud : RttyTune.DefaultBaud);
         var (mark, space) = Tones();
         bool lsb = space < mark;
         // Configure runs on each call, so a retune or a change of shift or baud takes effect
@@ -617,7 +616,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         long dial = rig.FreqHz;
         if (!_active || by == 0 || dial < 1000) return ModuleReply.Ok;
         // One step moves at most 10 kHz either way.
-        dial = dial + Math.Clamp(by, -10000, 10000);
+        dial += Math.Clamp(by, -10000, 10000);
         if (!_afsk) return await TuneAsync(dial, "", 0).ConfigureAwait(false);
         _copy?.ResetAfc();
         await rig.HaltIfRadiatingAsync().ConfigureAwait(false);
@@ -699,7 +698,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         switch (op)
         {
             case "shift":
-                double v = (Dbl(msg, "hz") ?? _shift);
+                double v = Dbl(msg, "hz") ?? _shift;
                 _shift = RttyTune.NormShift((int)Math.Round(v));
                 St.Store.Set("shift", _shift.ToString(CultureInfo.InvariantCulture));
                 if (_active) StartCopy();
@@ -810,7 +809,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
             markTone = _copy is { } c1 ? c1.MarkHz : markHz,
             shift = _shift,
             worker = true,
-            drops = (_worker?.Drops ?? 0),
+            drops = _worker?.Drops ?? 0,
             bd = _baud,
             q = Math.Round(_copy?.Quality ?? 0, 2),
             locked = _copy?.Locked == true,
@@ -1269,7 +1268,7 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
         text = _redLive?.Text ?? "",
         error = _redErr,
         source = _red?.Source ?? "",
-        cost = Math.Round(_redLive?.Cost.Item1 ?? 0, 1),
+        cost = Math.Round(_redLive?.Cost.perPassMs ?? 0, 1),
     };
 
     private void ReadRecWithRed(string wav, double mark, double space, double baud, double shift)
