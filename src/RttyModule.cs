@@ -853,16 +853,16 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
     {
         var c = _copy;
         if (c == null) return null; // no copy, no claim
-        var (marks, spaces) = Tones();
+        var (mark, space) = Tones();
         // The window spans half the shift plus 250 Hz on each side of the centre. For example,
         // with 170 Hz shift it is ±335 Hz.
-        double center = (marks + spaces) / 2.0, wide = _shift / 2.0 + 250, afc = c.AfcHz;
+        double center = (mark + space) / 2.0, wide = _shift / 2.0 + 250, afc = c.AfcHz;
         var feed = St.Radio.Af;
         return new
         {
             von = (int)Math.Round(center - wide), bis = (int)Math.Round(center + wide),
-            mark = marks, space = spaces,
-            markAfc = (int)Math.Round(marks + afc), spaceAfc = (int)Math.Round(spaces + afc),
+            mark, space,
+            markAfc = (int)Math.Round(mark + afc), spaceAfc = (int)Math.Round(space + afc),
             af = feed.Available,
             levels = AfLevels(feed.Latest, center - wide, center + wide, TunerPoints),
         };
@@ -1298,9 +1298,9 @@ public sealed class RttyModule : DeskModuleBase, IRxSink
     {
         short[] pcm = ReadPcm16(wav, out int rate);
         long t0 = Environment.TickCount64;
-        var features = new List<float>(pcm.Length / Math.Max(1, rate / net.Rate) + 16);
-        new RttyRed.DeskTones(rate, net.Rate, net.MarkHz, net.SpaceHz).Push(pcm, mark, space, features);
-        string text = net.ReadFile(features, 8, 4);
+        var audio = new List<float>(pcm.Length / Math.Max(1, rate / net.Rate) + 16);
+        new RttyRed.DeskTones(rate, net.Rate, net.MarkHz, net.SpaceHz).Push(pcm, mark, space, audio);
+        string text = net.ReadFile(audio, 8, 4);
         ms = Environment.TickCount64 - t0;
         return text;
     }

@@ -279,8 +279,8 @@ internal sealed class RttyRed : IDisposable {
                 double x = t - mid;
                 double sinc = x == 0 ? 2 * cut : Math.Sin(2 * Math.PI * cut * x) / (Math.PI * x);
                 // Blackman coefficients (0.42, 0.5, 0.08) taper the sinc.
-                double hann = 0.42 - 0.5 * Math.Cos(2 * Math.PI * t / (taps - 1)) + 0.08 * Math.Cos(4 * Math.PI * t / (taps - 1));
-                _k[t] = sinc * hann;
+                double blackman = 0.42 - 0.5 * Math.Cos(2 * Math.PI * t / (taps - 1)) + 0.08 * Math.Cos(4 * Math.PI * t / (taps - 1));
+                _k[t] = sinc * blackman;
             }
             double gain = _k.Sum();
             for (int t = 0; t < taps; t++) _k[t] /= gain;               // unity gain

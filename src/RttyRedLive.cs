@@ -11,7 +11,7 @@ internal sealed class RttyRedLive : IDisposable
 
     private readonly RttyRed _net;
     private readonly RttyRed.DeskTones _conv;
-    private readonly Func<(double markDesk, double spaceDesk)> _tones;
+    private readonly Func<(double markHz, double spaceHz)> _tones;
     private readonly object _gate = new();
     private readonly List<float> _x = new();
     private long _base, _slot;       // _x[0]=_base; _slot — первый ещё не принятый кадр
@@ -57,14 +57,14 @@ internal sealed class RttyRedLive : IDisposable
     public void Push(ReadOnlySpan<short> pcm)
     {
         if (!_run) return;
-        var (namD, nbsD) = _tones();
+        var (markHz, spaceHz) = _tones();
         lock (_gate)
         {
             // A requested restart rebases the buffer at the current end, so earlier samples are
             // dropped and the next accepted frame starts with the new audio; the cached raw frames
             // are flagged for clearing because their keys belong to the old grid.
             if (_restart) { _base += _x.Count; _x.Clear(); _slot = _base; _lastCode = -1; _rawStale = true; _restart = false; }
-            _conv.Push(pcm, namD, nbsD, _x);
+            _conv.Push(pcm, markHz, spaceHz, _x);
             if (_run) _pulse.Set();
         }
     }
@@ -103,40 +103,40 @@ internal sealed class RttyRedLive : IDisposable
         {
             snap = _slot;
             // Запас вперёд: окно + hop + look; финалу достаточно любого непринятого кадра.
-            long cap0 = _base + _x.Count;
+            long end = _base + _x.Count;
             // A normal step needs hop plus look samples past the slot; the final pass goes ahead
             // as long as any sample at or after the slot is unaccepted.
-            if (final ? snap >= cap0 : cap0 < snap + _hop + _look) return false;
+            if (final ? snap >= end : end < snap + _hop + _look) return false;
             // Сгладить всплеск: копим больше одного hop за шаг, не больше MaxMerge.
             slot = final
                 ? 1
-                : (int)Math.Clamp((cap0 - _look - snap) / _hop, 1L, Math.Max(1, MaxMerge));
+                : (int)Math.Clamp((end - _look - snap) / _hop, 1L, Math.Max(1, MaxMerge));
             // The window reaches back ctx samples for context, but not past _base, since older
             // samples are already gone.
             winStart = Math.Max(_base, snap - _ctx);
             // The window is clipped to the data actually buffered, so the final pass may run with
             // less than the full look.
-            long capT = Math.Min(cap0, snap + (long)slot * _hop + _look);
+            long winEnd = Math.Min(end, snap + (long)slot * _hop + _look);
             // Copying under the lock lets the decoder run without holding _gate, so Push is never
             // blocked by inference.
-            win = _x.GetRange((int)(winStart - _base), (int)(capT - winStart)).ToArray();   // снимок, без декода под гейтом
+            win = _x.GetRange((int)(winStart - _base), (int)(winEnd - winStart)).ToArray();   // снимок, без декода под гейтом
         }
         var sw = Stopwatch.GetTimestamp();
         var sb = new StringBuilder();
         if (win.Length >= _net.MinWindow)
         {
-            var xin = Features(win, winStart, out int frames);
+            var feats = Features(win, winStart, out int frames);
             // Берём только коды внутри текущего слота; контекст и запас окна лишь помогают декоду.
-            foreach (var (fr, code) in _net.Greedy(_net.Codes(xin, frames)))
+            foreach (var (fr, code) in _net.Greedy(_net.Codes(feats, frames)))
             {
-                long pix = winStart + (long)fr * _net.Frame;
+                long at = winStart + (long)fr * _net.Frame;
                 // Codes that land in the context or the lookahead are skipped here; the next
                 // window picks up the lookahead part again, so every code is emitted once.
-                if (pix < snap || pix >= snap + (long)slot * _hop) continue;
+                if (at < snap || at >= snap + (long)slot * _hop) continue;
                 // Overlapping windows can report the same code a few frames apart, so a repeat of
                 // the same code within _dedup samples is treated as the same character.
-                if (code == _lastCode && pix - _lastAt < _dedup) continue;
-                _lastCode = code; _lastAt = pix;
+                if (code == _lastCode && at - _lastAt < _dedup) continue;
+                _lastCode = code; _lastAt = at;
                 lock (_gate)
                 {
                     // The Baudot decoder keeps shift state, and Clear resets it under _gate, so it

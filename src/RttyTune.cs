@@ -39,11 +39,11 @@ public static class RttyTune
     public static (int mark, int space) AfskTones(int shiftHz, bool lowerSideband, bool reverse)
     {
         // Both tones start at AfskLowHz. Example: a shift of 170 gives 2125 and 2295 Hz.
-        var plus = AfskLowHz;
-        var minus = AfskLowHz + shiftHz;
+        var low = AfskLowHz;
+        var high = AfskLowHz + shiftHz;
         // Lower sideband and reverse each swap the pair, so both together give the USB order
         // again.
-        return lowerSideband != reverse ? (plus, minus) : (minus, plus);
+        return lowerSideband != reverse ? (low, high) : (high, low);
     }
     // Тон в RF относительно частоты настройки: на LSB вниз, на USB вверх.
     public static long ToneRfHz(long dialHz, int toneHz, bool lowerSideband)
